@@ -41,7 +41,7 @@ namespace VxServer
                 {
                     this.ckbAutoRun.Checked = true;
                 }
-                localMachine.Close();
+                runKey.Close();
             }
             catch
             {
@@ -159,15 +159,15 @@ namespace VxServer
                 RegistryKey LocalMachine;
                 LocalMachine = Registry.LocalMachine;
                 RegistryKey runKey;
-                runKey = LocalMachine.CreateSubKey(
-                    "SOFTWARE" + "\\\\" + "Microsoft" + "\\\\" + "Windows" + "\\\\" + "CurrentVersion" + "\\\\" + "Run");
                 try
                 {
-                    // The path is built from the current directory, not from where the executable
-                    // lives. Autostart only works if the program was launched from its own folder.
-                    exePath = Directory.GetCurrentDirectory() + @"\" + "VxServer.exe";
+                    runKey = LocalMachine.CreateSubKey(
+                        "SOFTWARE" + "\\\\" + "Microsoft" + "\\\\" + "Windows" + "\\\\" + "CurrentVersion" + "\\\\" + "Run");
+                    // The path is the executable's own, so autostart works wherever the program
+                    // was launched from.
+                    exePath = Application.ExecutablePath;
                     runKey.SetValue("VxServer", exePath);
-                    LocalMachine.Close();
+                    runKey.Close();
                 }
                 catch
                 {
@@ -176,11 +176,11 @@ namespace VxServer
             else
             {
                 RegistryKey localMachine = Registry.LocalMachine;
-                RegistryKey runKey = localMachine.OpenSubKey("SOFTWARE" + "\\\\" + "Microsoft" + "\\\\" + "Windows" + "\\\\" + "CurrentVersion" + "\\\\" + "Run", true);
                 try
                 {
+                    RegistryKey runKey = localMachine.OpenSubKey("SOFTWARE" + "\\\\" + "Microsoft" + "\\\\" + "Windows" + "\\\\" + "CurrentVersion" + "\\\\" + "Run", true);
                     runKey.DeleteValue("VxServer");
-                    localMachine.Close();
+                    runKey.Close();
                 }
                 catch
                 {
@@ -215,12 +215,19 @@ namespace VxServer
             }
             catch
             {
-                // If parsing fails here, 0 is written so the driver still gets a valid DWord.
+                // If parsing or the write fails here, 0 is written so the driver still gets a valid
+                // DWord. If that write fails too, it is ignored like the other settings' failures.
                 this.lDelayMSAfterWrite = 0;
-                Registry.SetValue(
-                    "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Ynsernet",
-                    "DelayMSAfterWrite", this.lDelayMSAfterWrite,
-                    RegistryValueKind.DWord);
+                try
+                {
+                    Registry.SetValue(
+                        "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Ynsernet",
+                        "DelayMSAfterWrite", this.lDelayMSAfterWrite,
+                        RegistryValueKind.DWord);
+                }
+                catch
+                {
+                }
             }
 
             try
@@ -262,6 +269,7 @@ namespace VxServer
                 this.frmRestartDriver = new frmRestartDriver();
                 this.frmRestartDriver.Owner = (Form)this;
                 this.frmRestartDriver.ShowDialog();
+                this.frmRestartDriver.Dispose();
                 // If the restart is declined, the Options dialog stays open even though the
                 // settings are already saved.
                 if (VxServer.Global.uiRestartDriver == 1)

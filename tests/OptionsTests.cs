@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -15,6 +16,7 @@ namespace VxServer.Tests
     public class OptionsTests
     {
         private const string DriverKey = "HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\Ynsernet";
+        private const string RunKey = "SOFTWARE\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Run";
 
         [Fact]
         public void ChangedDelayAcceptedRestartReportsDriverRunning()
@@ -43,6 +45,26 @@ namespace VxServer.Tests
             Assert.Equal(0u, Global.uiRestartDriver);
             Assert.Equal(ServiceState.Stopped, RestartDrvClass.GetServiceStatus("Ynsernet"));
             RestartDrvClass.StartService("Ynsernet");
+        }
+
+        [Fact]
+        public void AutostartPointsAtTheProgramWhereverItWasStartedFrom()
+        {
+            string folder = Directory.GetCurrentDirectory();
+            Registry.LocalMachine.CreateSubKey(RunKey).SetValue("VxServer", "checked on load");
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            try
+            {
+                Assert.Empty(OkWithDelay("100", "btnYes"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(folder);
+            }
+            RegistryKey runKey = Registry.LocalMachine.OpenSubKey(RunKey, true);
+            string exePath = (string)runKey.GetValue("VxServer");
+            runKey.DeleteValue("VxServer");
+            Assert.True(File.Exists(exePath), exePath);
         }
 
         [Fact]
