@@ -3,9 +3,7 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
-using VxServer;
 
 namespace VxServer
 {
@@ -26,17 +24,15 @@ namespace VxServer
         /// </summary>
         private void frmOptions_Load(object sender, EventArgs e)
         {
-            string autoRunValue;
             string smartTransmit = "1";
             string reduceToTray = "0";
-            try {
-            
-                RegistryKey localMachine = Registry.LocalMachine;
-                RegistryKey runKey = localMachine.OpenSubKey(
-                    "SOFTWARE" + "\\\\" + "Microsoft" + "\\\\" + "Windows" + "\\\\" + "CurrentVersion" + "\\\\" + "Run");
+            try
+            {
+                RegistryKey runKey = Registry.LocalMachine.OpenSubKey(
+                    "SOFTWARE\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Run");
                 // A missing Run value makes GetValue return null, so ToString throws. The catch
                 // then leaves the box unchecked.
-                autoRunValue = runKey.GetValue("VxServer").ToString();
+                string autoRunValue = runKey.GetValue("VxServer").ToString();
                 if (autoRunValue != null)
                 {
                     this.ckbAutoRun.Checked = true;
@@ -139,7 +135,6 @@ namespace VxServer
         /// </summary>
         private void btnOK_Click(object sender, EventArgs e)
         {
-            string exePath;
             long lEnbAutoreducedToSysTray = 0;
             try
             {
@@ -156,17 +151,13 @@ namespace VxServer
 
             if (this.ckbAutoRun.Checked)
             {
-                RegistryKey LocalMachine;
-                LocalMachine = Registry.LocalMachine;
-                RegistryKey runKey;
                 try
                 {
-                    runKey = LocalMachine.CreateSubKey(
-                        "SOFTWARE" + "\\\\" + "Microsoft" + "\\\\" + "Windows" + "\\\\" + "CurrentVersion" + "\\\\" + "Run");
+                    RegistryKey runKey = Registry.LocalMachine.CreateSubKey(
+                        "SOFTWARE\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Run");
                     // The path is the executable's own, so autostart works wherever the program
                     // was launched from.
-                    exePath = Application.ExecutablePath;
-                    runKey.SetValue("VxServer", exePath);
+                    runKey.SetValue("VxServer", Application.ExecutablePath);
                     runKey.Close();
                 }
                 catch
@@ -175,10 +166,9 @@ namespace VxServer
             }
             else
             {
-                RegistryKey localMachine = Registry.LocalMachine;
                 try
                 {
-                    RegistryKey runKey = localMachine.OpenSubKey("SOFTWARE" + "\\\\" + "Microsoft" + "\\\\" + "Windows" + "\\\\" + "CurrentVersion" + "\\\\" + "Run", true);
+                    RegistryKey runKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\Microsoft\\\\Windows\\\\CurrentVersion\\\\Run", true);
                     runKey.DeleteValue("VxServer");
                     runKey.Close();
                 }
@@ -265,14 +255,14 @@ namespace VxServer
             {
                 // Set before the restart dialog opens, so that dialog can tell it was opened from
                 // Options.
-                VxServer.Global.uiIsfrmOptionUsed = 1;
+                Global.uiIsfrmOptionUsed = 1;
                 this.frmRestartDriver = new frmRestartDriver();
-                this.frmRestartDriver.Owner = (Form)this;
+                this.frmRestartDriver.Owner = this;
                 this.frmRestartDriver.ShowDialog();
                 this.frmRestartDriver.Dispose();
                 // If the restart is declined, the Options dialog stays open even though the
                 // settings are already saved.
-                if (VxServer.Global.uiRestartDriver == 1)
+                if (Global.uiRestartDriver == 1)
                 {
                     // The service status is queried again for each branch, so it can change
                     // between checks.
