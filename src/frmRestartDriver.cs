@@ -21,12 +21,12 @@ namespace VxServer
         /// </summary>
         private void frmRestartDriver_Load(object sender, EventArgs e)
         {
-            VxServer.Global.uiRestartDriver = 0;
-            if (VxServer.Global.uiIsfrmOptionUsed == 1)
+            Global.uiRestartDriver = 0;
+            if (Global.uiIsfrmOptionUsed == 1)
             {
                 this.lblMessage.Text = "The driver settings were changed. Restart VxComm Driver now?";
             }
-            VxServer.Global.uiIsfrmOptionUsed = 0;
+            Global.uiIsfrmOptionUsed = 0;
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace VxServer
             {
                 RestartDrvClass.StartService("Ynsernet");
             }
-            VxServer.Global.uiRestartDriver = 1;
+            Global.uiRestartDriver = 1;
             this.Close();
         }
 

@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
-using VxServer;
 using Xunit;
 
 namespace VxServer.Tests
