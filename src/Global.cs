@@ -158,10 +158,6 @@ namespace VxServer
 			public string[] szLogMsg = new string[Global.iProcLogFileJobSize];
 
 			public string[] szDateTime = new string[Global.iProcLogFileJobSize];
-
-			public JOB4PROCLOGFILE()
-			{
-			}
 		}
 
 		public class User
