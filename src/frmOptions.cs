@@ -63,11 +63,11 @@ namespace VxServer
 
             if (reduceToTray == "0")
             {
-                this.ckbRedueToSystemTray.Checked = false;
+                this.ckbReduceToSystemTray.Checked = false;
             }
             else
             {
-                this.ckbRedueToSystemTray.Checked = true;
+                this.ckbReduceToSystemTray.Checked = true;
             }
 
             try
@@ -179,7 +179,7 @@ namespace VxServer
 
             try
             {
-                if (this.ckbRedueToSystemTray.Checked)
+                if (this.ckbReduceToSystemTray.Checked)
                 {
                     lEnbAutoreducedToSysTray = 1;
                 }
@@ -335,7 +335,7 @@ namespace VxServer
             this.ckbAutoRun = new System.Windows.Forms.CheckBox();
             this.tabControl1 = new System.Windows.Forms.TabControl();
             this.tpGeneral = new System.Windows.Forms.TabPage();
-            this.ckbRedueToSystemTray = new System.Windows.Forms.CheckBox();
+            this.ckbReduceToSystemTray = new System.Windows.Forms.CheckBox();
             this.ckbSTM = new System.Windows.Forms.CheckBox();
             this.label1 = new System.Windows.Forms.Label();
             this.txtNRT = new System.Windows.Forms.MaskedTextBox();
@@ -368,7 +368,7 @@ namespace VxServer
             // 
             // tpGeneral
             // 
-            this.tpGeneral.Controls.Add(this.ckbRedueToSystemTray);
+            this.tpGeneral.Controls.Add(this.ckbReduceToSystemTray);
             this.tpGeneral.Controls.Add(this.ckbSTM);
             this.tpGeneral.Controls.Add(this.label1);
             this.tpGeneral.Controls.Add(this.txtNRT);
@@ -382,15 +382,15 @@ namespace VxServer
             this.tpGeneral.Text = "General";
             this.tpGeneral.UseVisualStyleBackColor = true;
             // 
-            // ckbRedueToSystemTray
+            // ckbReduceToSystemTray
             // 
-            this.ckbRedueToSystemTray.AutoSize = true;
-            this.ckbRedueToSystemTray.Location = new System.Drawing.Point(36, 53);
-            this.ckbRedueToSystemTray.Name = "ckbRedueToSystemTray";
-            this.ckbRedueToSystemTray.Size = new System.Drawing.Size(371, 19);
-            this.ckbRedueToSystemTray.TabIndex = 1;
-            this.ckbRedueToSystemTray.Text = "Automatically reduced to the system tray when run this program";
-            this.ckbRedueToSystemTray.UseVisualStyleBackColor = true;
+            this.ckbReduceToSystemTray.AutoSize = true;
+            this.ckbReduceToSystemTray.Location = new System.Drawing.Point(36, 53);
+            this.ckbReduceToSystemTray.Name = "ckbReduceToSystemTray";
+            this.ckbReduceToSystemTray.Size = new System.Drawing.Size(371, 19);
+            this.ckbReduceToSystemTray.TabIndex = 1;
+            this.ckbReduceToSystemTray.Text = "Automatically reduced to the system tray when run this program";
+            this.ckbReduceToSystemTray.UseVisualStyleBackColor = true;
             // 
             // ckbSTM
             // 
@@ -504,6 +504,6 @@ namespace VxServer
         private System.Windows.Forms.MaskedTextBox txtNRT;
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.CheckBox ckbSTM;
-        private System.Windows.Forms.CheckBox ckbRedueToSystemTray;
+        private System.Windows.Forms.CheckBox ckbReduceToSystemTray;
     }
 }
